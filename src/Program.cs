@@ -31,10 +31,10 @@ namespace SendImageBytes
                     {
                         try
                         {
-                            HttpListenerContext request = webServer.GetContext();
-                            request.Response.StatusCode = 200;
+                            HttpListenerContext context = webServer.GetContext();
+                            context.Response.StatusCode = 200;
 
-                            string name = request.Request.QueryString["name"];
+                            string name = context.Request.QueryString["name"];
                             if (name != null)
                             {
                                 Console.WriteLine(name);
@@ -43,7 +43,7 @@ namespace SendImageBytes
                             // Disposing the writer closes the response's output stream; a thrown
                             // write skips Response.Close and falls to the inner catch, which logs
                             // it and keeps the loop serving.
-                            using (StreamWriter sw = new StreamWriter(request.Response.OutputStream))
+                            using (StreamWriter sw = new StreamWriter(context.Response.OutputStream))
                             {
                                 Console.WriteLine("hello");
                                 sw.WriteLine("<html><head><title>The WebServer Test</title></head><body>");
@@ -51,9 +51,9 @@ namespace SendImageBytes
                                 // prints as empty, giving plain "hello".
                                 sw.WriteLine("<div style=\"height:20px;color:blue;text-align:center;\"><p> hello {0}</p></div>", WebUtility.HtmlEncode(name));
                                 sw.WriteLine("<ul>");
-                                foreach (string key in request.Request.Headers.Keys)
+                                foreach (string key in context.Request.Headers.Keys)
                                 {
-                                    sw.WriteLine("<li><b>{0}:</b>{1}</li>", WebUtility.HtmlEncode(key), WebUtility.HtmlEncode(request.Request.Headers[key]));
+                                    sw.WriteLine("<li><b>{0}:</b>{1}</li>", WebUtility.HtmlEncode(key), WebUtility.HtmlEncode(context.Request.Headers[key]));
                                     sw.Flush();
                                 }
 
@@ -70,7 +70,7 @@ namespace SendImageBytes
                                 sw.WriteLine("</ul>");
                                 sw.WriteLine("</body></html>");
                                 sw.Close();
-                                request.Response.Close();
+                                context.Response.Close();
                             }
                         }
                         catch (Exception ex)
